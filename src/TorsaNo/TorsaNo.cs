@@ -175,6 +175,7 @@ namespace TorsaNo
             Features.AreaPieceInfo.Init();
             Features.StationTweaks.Init();
             Features.DayCycle.Init();
+            Features.StatusAreaView.Init();
 
             ConfigWatcher.Init(Config);
 
@@ -193,11 +194,13 @@ namespace TorsaNo
             Features.BuildRotation.Update();
             Features.VanillaKeybinds.Update();
             Features.AreaPieceInfo.Update();
+            Features.StatusAreaView.Update();
         }
 
         private void OnGUI()
         {
             Features.AreaPieceInfo.OnGUI();
+            Features.StatusAreaView.OnGUI();
         }
 
         private void OnDestroy()

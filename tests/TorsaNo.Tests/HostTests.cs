@@ -197,6 +197,7 @@ public class BuildTests
         Assert.Contains("selected wood_wall rotation 1", output);
         Assert.Contains("camera distance 4", output);
         Assert.NotEqual("camera distance 4", Host.Last(output, "camera"));
+        Assert.StartsWith("selected wood_wall rotation 1", Host.Last(output, "selected"));
     }
 
     [Fact]

@@ -33,9 +33,11 @@ internal static class Host
         return (output, File.ReadAllText(cfgPath));
     }
 
-    /// <summary>The last line of the output that starts with the prefix.</summary>
-    public static string Last(string output, string prefix) =>
-        output.Split('\n').Last(l => l.StartsWith(prefix)).TrimEnd();
+    /// <summary>The lines of the output that start with the prefix, in order.</summary>
+    public static string[] Lines(string output, string prefix) =>
+        output.Split('\n').Where(l => l.StartsWith(prefix)).Select(l => l.TrimEnd()).ToArray();
+
+    public static string Last(string output, string prefix) => Lines(output, prefix).Last();
 }
 
 public class StartAndConfigTests
@@ -113,7 +115,7 @@ public class ToolTests
     {
         var hold = "key B\nframes 30\nrelease B\nframes 20\nstate\n";
         var (output, _) = Host.Run(Host.Hammer + "select wood_wall\n" + hold + hold);
-        var selected = output.Split('\n').Where(l => l.StartsWith("selected")).ToArray();
+        var selected = Host.Lines(output, "selected");
         Assert.StartsWith("selected repair", selected[0]);
         Assert.StartsWith("selected wood_wall", selected[1]);
     }
@@ -177,7 +179,7 @@ public class BuildTests
             "[Build Rotation]\nSegments = 1:x, 10:Pentagonal\n");
         Assert.Contains("Ignoring invalid segment entry '1:x'", output);
         Assert.Contains("Rotation: Pentagonal (10 steps, 36°)", output);
-        var angles = output.Split('\n').Where(l => l.StartsWith("Placed $piece_stonepile")).Select(l => float.Parse(l.Split(' ')[3])).ToArray();
+        var angles = Host.Lines(output, "Placed $piece_stonepile").Select(l => float.Parse(l.Split(' ')[3])).ToArray();
         Assert.Equal(20, angles.Length);
         Assert.All(angles, a => Assert.True(a < 360f && a % 36f == 0f, $"{a}"));
     }
@@ -185,7 +187,7 @@ public class BuildTests
     [Fact]
     public void SwitchingPresetsRescalesTheCurrentRotation()
     {
-        var (output, _) = Host.Run(Host.Hammer + "select wood_wall\nwheel 1\nwheel 1\nwheel 1\nwheel 0\nkey LeftShift\ntap RightArrow\nrelease LeftShift\nstate",
+        var (output, _) = Host.Run(Host.Hammer + "select wood_wall\nwheel 1\nwheel 1\nwheel 1\nkey LeftShift\ntap RightArrow\nrelease LeftShift\nstate",
             "[Build Rotation]\nSegments = 16:Default, 12:Hexagonal\n");
         Assert.StartsWith("selected wood_wall rotation 2 x 30", Host.Last(output, "selected"));
     }
@@ -193,7 +195,7 @@ public class BuildTests
     [Fact]
     public void WheelZoomsInPlaceModeOnlyWithTheModifier()
     {
-        var (output, _) = Host.Run(Host.Hammer + "select wood_wall\nwheel 1\nwheel 0\nstate\nkey LeftControl\nwheel 1\nrelease LeftControl\nstate");
+        var (output, _) = Host.Run(Host.Hammer + "select wood_wall\nwheel 1\nstate\nkey LeftControl\nwheel 1\nrelease LeftControl\nstate");
         Assert.Contains("selected wood_wall rotation 1", output);
         Assert.Contains("camera distance 4", output);
         Assert.NotEqual("camera distance 4", Host.Last(output, "camera"));
@@ -251,7 +253,7 @@ public class WorldTests
     public void DayShareRescalesTheDayAndSleepSkipsToTheNextMorning()
     {
         var (output, _) = Host.Run("state\ntime 2340\nstate\ntime 1260\nstate\nsleep\nframes 730\nstate");
-        var fractions = output.Split('\n').Where(l => l.StartsWith("time")).Select(l => l.Split(' ')[5].Trim()).ToArray();
+        var fractions = Host.Lines(output, "time").Select(l => l.Split(' ')[5]).ToArray();
         Assert.Equal(new[] { "0.5", "0.875", "0.125" }, fractions[..3]);
         Assert.Contains("Time 1260, day:0    nextm:1319.99", output);
         Assert.StartsWith("time 132", Host.Last(output, "time"));
@@ -263,7 +265,7 @@ public class WorldTests
         var (output, _) = Host.Run("tap Y\nframes 30\ngui\ntap RightArrow\nkey LeftShift\ntap RightArrow\nrelease LeftShift\ntap LeftArrow");
         Assert.Contains("Status view: Shelter", output);
         Assert.Contains("box 7x7 rgba(0.25,0.9,0.3,1) x25", output);
-        var views = output.Split('\n').Where(l => l.Contains("Status view:")).ToArray();
-        Assert.Equal(new[] { "Shelter", "Fire", "Shelter" }, views.Select(l => l.Split(": ")[1].Trim()));
+        var views = Host.Lines(output, "[TopLeft] Status view:");
+        Assert.Equal(new[] { "Shelter", "Fire", "Shelter" }, views.Select(l => l.Split(": ")[1]));
     }
 }

@@ -276,6 +276,7 @@ namespace TorsaNo.Features
                 Refresh(__instance, false); // fresh list, no highlight
 
                 var repaired = 0;
+                Piece lastRepaired = null;
                 var effectBudget = 0;
                 foreach (var (piece, wnt, _) in Shown)
                 {
@@ -284,6 +285,7 @@ namespace TorsaNo.Features
                         continue;
                     }
                     repaired++;
+                    lastRepaired = piece;
                     // Only the first 10 successful repairs spawn a place effect, so large areas
                     // don't spawn hundreds of effects.
                     if (effectBudget++ < 10)
@@ -308,7 +310,7 @@ namespace TorsaNo.Features
                 __instance.m_zanim.SetTrigger(toolItem.m_shared.m_attack.m_attackAnimation);
                 __instance.Message(MessageHud.MessageType.TopLeft,
                     repaired == 1
-                        ? Localization.instance.Localize("$msg_repaired", hover.m_name)
+                        ? Localization.instance.Localize("$msg_repaired", lastRepaired.m_name)
                         : $"Repaired {repaired} pieces");
                 return false;
             }

@@ -6,8 +6,6 @@ using UnityEngine;
 
 namespace TorsaNo.Features
 {
-    using Settings = BepInEx.Configuration.KeyboardShortcut;
-
     // Hammer and repair-tool toggles.
     //  - Hammer key: equip your best hammer from anywhere; press again to put
     //    it away and re-equip what you were holding. Hold for repair mode.
@@ -18,10 +16,10 @@ namespace TorsaNo.Features
         private const string Section = "Hammer";
         private const string HammerName = "$item_hammer";
 
-        public static ConfigEntry<Settings> HammerKey;
+        public static ConfigEntry<KeyboardShortcut> HammerKey;
         public static ConfigEntry<bool> HoldForRepair;
         public static ConfigEntry<float> HoldTime;
-        public static ConfigEntry<Settings> RepairKey;
+        public static ConfigEntry<KeyboardShortcut> RepairKey;
         public static ConfigEntry<bool> EquipWhileMoving;
         public static ConfigEntry<bool> RestorePreviousItems;
         public static ConfigEntry<float> ToolEquipDuration;
@@ -62,7 +60,7 @@ namespace TorsaNo.Features
                 "Holding the hammer key switches to the repair tool (equipping the hammer if needed). Hold again to switch back.");
             HoldTime = ConfigHelper.BindLocal(Section, "HoldTime", 0.4f,
                 "Seconds the hammer key must be held to count as a hold.", new AcceptableValueRange<float>(0.15f, 2f));
-            RepairKey = ConfigHelper.BindLocal(Section, "RepairModeKey", Settings.Empty,
+            RepairKey = ConfigHelper.BindLocal(Section, "RepairModeKey", KeyboardShortcut.Empty,
                 "Dedicated key to toggle repair mode (equips the hammer if needed). Empty = not bound.");
             RestorePreviousItems = ConfigHelper.BindLocal(Section, "RestorePreviousItems", true,
                 "When putting the hammer away with the hammer key, re-equip what you were holding before. If false, the hammer is just unequipped (a torch kept in the off-hand stays).");

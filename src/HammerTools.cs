@@ -95,7 +95,7 @@ namespace TorsaNo.Features
             HandleHammerKey(player);
 
             // A main key of None means unbound (the Empty default).
-            if (RepairKey.Value.MainKey != KeyCode.None && InputHelper.Down(RepairKey.Value))
+            if (RepairKey.Value.MainKey != KeyCode.None && RepairKey.Value.Down())
             {
                 ToggleRepairMode(player);
             }
@@ -110,7 +110,7 @@ namespace TorsaNo.Features
             }
 
             // Each new press restarts the hold timer and allows one hold action.
-            if (InputHelper.Down(key))
+            if (key.Down())
             {
                 _hammerKeyDownTime = Time.time;
                 _holdConsumed = false;
@@ -182,7 +182,7 @@ namespace TorsaNo.Features
             {
                 // Returning false stops ToggleRepairMode from queuing a repair selection that
                 // could never happen.
-                player.Message(MessageHud.MessageType.Center, "$msg_missingitem: $item_hammer", 0, null);
+                player.Message(MessageHud.MessageType.Center, "$msg_missingitem: $item_hammer");
                 return false;
             }
 
@@ -399,7 +399,7 @@ namespace TorsaNo.Features
                 }
             }
 
-            if (repairPiece == null || !buildPieces.GetPieceIndex(repairPiece, out var index, out var category2))
+            if (repairPiece == null || !buildPieces.GetPieceIndex(repairPiece, out var index, out var repairCategory))
             {
                 return;
             }
@@ -407,7 +407,7 @@ namespace TorsaNo.Features
             // The restore point is taken before switching, so the next toggle returns here.
             _prevCategory = buildPieces.GetSelectedCategory();
             _prevIndex = buildPieces.GetSelectedIndex();
-            buildPieces.SetCategory(category2);
+            buildPieces.SetCategory(repairCategory);
             player.SetSelectedPiece(index);
             player.SetupPlacementGhost();
         }

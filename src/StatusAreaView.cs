@@ -384,7 +384,7 @@ internal static class StatusAreaView
             YesNo(p.m_underRoof),
             p.GetComfortLevel().ToString(),
             baseValue >= 1 ? $"<color=#40e650>{baseValue}</color>" : "<color=#f23326>0</color>",
-            YesNo(p.IsSafeInHome(), "#40e650", "#f23326"),
+            YesNo(p.IsSafeInHome()),
         };
         // Centers the table inside the panel when a title is wider than the columns.
         float tableX = x + (inner - Columns.Length * ColWidth) / 2f;

@@ -65,7 +65,7 @@ namespace TorsaNo.Features
             {
                 // For a 1200 s day and a morning of 0.1, day 3's morning starts at 3600 + 120 =
                 // 3720 s.
-                __result = day * (double)__instance.m_dayLengthSec + __instance.m_dayLengthSec * (double)Morning;
+                __result = day * __instance.m_dayLengthSec + __instance.m_dayLengthSec * (double)Morning;
                 return false;
             }
         }

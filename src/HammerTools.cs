@@ -94,8 +94,8 @@ namespace TorsaNo.Features
 
             HandleHammerKey(player);
 
-            // A main key of None means unbound (the Empty default).
-            if (RepairKey.Value.MainKey != KeyCode.None && RepairKey.Value.Down())
+            // Down is false for an unbound key (the Empty default has main key None).
+            if (RepairKey.Value.Down())
             {
                 ToggleRepairMode(player);
             }
